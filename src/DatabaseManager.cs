@@ -345,7 +345,7 @@ namespace DocumentAnalyzer
                         // The first path segment, the drive root, is dropped, and the remaining
                         // folders are recreated under ExportLocation\runID. For "C:\a\b\f.doc" the
                         // placeholder goes to ExportLocation\runID\a\b.
-                        string[] pathSplit = directoryName.Split('\\');
+                        string[] pathSplit = directoryName.Split(Path.DirectorySeparatorChar);
                         Boolean firstLine = true;
                         string currentPath = ExportLocation + "\\" + runID;
                         foreach (string s in pathSplit)
@@ -890,7 +890,7 @@ namespace DocumentAnalyzer
                 // Keeps at most two digits after the point, with no rounding: "12.3456" becomes
                 // "12.34". A string with no point gets ".00", so "12" becomes "12.00".
                 endPosition = charPosition + 3;
-                if (endPosition < inputString.Length)
+                if (endPosition <= inputString.Length)
                 {
                     outputString = inputString.Substring(0, endPosition);
                 }
