@@ -28,6 +28,7 @@ namespace DocumentAnalyzer
         public DatabaseManager RunDatabase = new DatabaseManager();
         public DocumentProcessing RunProcessing;
         public string ReportPath = "";
+        private DebugProcessing DebugProcessingObject = new DebugProcessing();
 
         public MainForm()
         {
@@ -296,7 +297,15 @@ namespace DocumentAnalyzer
 
         private void ReportButton_Click(object sender, EventArgs e)
         {
-            System.Diagnostics.Process.Start(ReportPath);
+            try
+            {
+                System.Diagnostics.Process.Start(ReportPath);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message.ToString(), "EvriTra DocumentAnalyzer");
+                DebugProcessingObject.UpdateDebugLog(ex.Message.ToString());
+            }
         }
     }
 }

@@ -42,6 +42,7 @@ namespace DocumentAnalyzer.Tests
         private static void RunToEnd(BackgroundWorker worker, Action started)
         {
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            Application.DoEvents();
             bool done = false;
             worker.RunWorkerCompleted += (sender, e) => done = true;
             worker.RunWorkerAsync();
@@ -134,8 +135,10 @@ namespace DocumentAnalyzer.Tests
         [Fact]
         public void CancelStopsTheWalkAndDeletesTheRun()
         {
-            string[] files = Enumerable.Range(0, 24).SelectMany(i => new[] { "d" + (i / 3) + "/f" + i + ".txt", "file " + i }).ToArray();
-            DocumentProcessing analysis = Analyse("1", MakeFolder(files.Concat(new[] { "top.txt", "top" }).ToArray()), 0, started => started.ThreadCancel());
+            // The cancel is seen while the top folder's files are walked, so every subfolder is
+            // skipped.
+            string[] files = Enumerable.Range(0, 100).SelectMany(i => new[] { (i < 4 ? "d" + i + "/" : "") + "f" + i + ".txt", "file " + i }).ToArray();
+            DocumentProcessing analysis = Analyse("1", MakeFolder(files), 0, started => started.ThreadCancel());
             Assert.Equal("Cancelled", analysis.ProcessStatus);
             Assert.False(Database.CheckIfRunExists("1"));
             Assert.Equal("0", Value("SELECT COUNT(*) FROM object_information WHERE run_id = 1"));
@@ -215,11 +218,11 @@ namespace DocumentAnalyzer.Tests
                 "\"1\",\"0\",\"a.txt\",\"1\",\"/x\",\"" + month(0) + "\",\".txt\",\"" + month(1) + "\",\"" + month(2) + "\",\"ACCESSIBLE\",\"h1\",\"FILE\",\"\"",
                 "\"2\",\"0\",\"b.txt\",\"1\",\"/x\",\"" + month(0) + "\",\".txt\",\"" + month(0) + "\",\"" + month(2) + "\",\"ACCESSIBLE\",\"h2\",\"FILE\",\"\"" });
             RunMode("IMPORT", "1", "", csv);
-            DatabaseManager chart = RunMode("TIMESPAN", "1", "", "", 3);
-            Assert.Equal(new[] { "0", "1", "2" }, chart.DBxValues);
-            Assert.Equal(new double[] { 2, 0, 0 }, chart.DBCreateYValues);
-            Assert.Equal(new double[] { 1, 1, 0 }, chart.DBAccessYValues);
-            Assert.Equal(new double[] { 0, 0, 2 }, chart.DBWriteYValues);
+            var series = RunMode("TIMESPAN", "1", "", "", 3).DBTimeSpanChart.Series;
+            Assert.Equal(new[] { "0", "1", "2" }, series["File Creation"].Points.XValues);
+            Assert.Equal(new double[] { 2, 0, 0 }, series["File Creation"].Points.YValues);
+            Assert.Equal(new double[] { 1, 1, 0 }, series["File Access"].Points.YValues);
+            Assert.Equal(new double[] { 0, 0, 2 }, series["File Write"].Points.YValues);
         }
 
         [Fact]
