@@ -157,7 +157,7 @@ namespace DocumentAnalyzer.Tests
         {
             Analyse("1", MakeFolder("a.txt", "a", "b.txt", "b", "s/c.txt", "c"));
             string csv = Path.Combine(UserFolder, "run.csv");
-            Assert.True(RunMode("EXPORTRUN", "1", "", csv).ProcessStatus == "Complete");
+            Assert.Equal("Complete", RunMode("EXPORTRUN", "1", "", csv).ProcessStatus);
             string[] lines = File.ReadAllLines(csv);
             Assert.StartsWith("\"Object ID\",\"Duplicate Of Object\",\"Filename\"", lines[0]);
             Assert.Equal(new[] { "\"1\"", "\"2\"", "\"3\"" }, lines.Skip(1).Select(line => line.Split(',')[0]));
