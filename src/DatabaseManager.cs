@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Windows.Forms;
 using System.IO;
+using System.Globalization;
 using System.Data.OleDb;
 using System.ComponentModel;
 using System.Drawing;
@@ -110,6 +111,10 @@ namespace DocumentAnalyzer
                     
             // This runs on the thread that started the worker, so the chart and the controls can
             // be touched here. In TIMESPAN mode the status and button controls are left alone.
+            if (e.Error != null)
+            {
+                ProcessErrorMessage = e.Error.Message;
+            }
             if (ProcessMode == "TIMESPAN")
             {
                 DBProgressBarObject.Visible = false;
@@ -122,6 +127,7 @@ namespace DocumentAnalyzer
             else
             {
                 DBCompleteButtonObject.Visible = true;
+                DBCompleteButtonObject.Text = "Process Complete";
                 if (ProcessErrorMessage == "")
                 {
                     if (ProcessCancelled == true)
@@ -153,7 +159,6 @@ namespace DocumentAnalyzer
                 // once.
                 DBBackgroundWorker.Dispose();
                 GetObjectRuns();
-                DBCompleteButtonObject.Text = "Process Complete";
             }
         }
 
@@ -177,7 +182,8 @@ namespace DocumentAnalyzer
                 {
                     DBStatusTitleLabelObject.Text = "Process Cancelling...Please Wait!";
                     // ProcessCancelled is set only here, when a progress report arrives after
-                    // CancelAsync. The completed handler reads it to choose the Cancelled status.
+                    // CancelAsync. The export, import and compare loops stop on it, and the
+                    // completed handler reads it to choose the Cancelled status.
                     ProcessCancelled = true;
                 }
                 else
@@ -296,12 +302,12 @@ namespace DocumentAnalyzer
                         string fileHeaderLine = quoteChar + "Object ID" + quoteChar + "," + quoteChar + "Duplicate Of Object" + quoteChar + "," + quoteChar + "Filename" + quoteChar + "," + quoteChar + "File Size" + quoteChar + "," + quoteChar + "Path" + quoteChar + "," + quoteChar + "Creation Time" + quoteChar + "," + quoteChar + "Extension" + quoteChar + "," + quoteChar + "Last Access Time" + quoteChar + "," + quoteChar + "Last Write Time" + quoteChar + "," + quoteChar + "Status" + quoteChar + "," + quoteChar + "MD5 File Hash" + quoteChar + "," + quoteChar + "Object Type" + quoteChar + "," + quoteChar + "Comments" + quoteChar;
                         TextWriter tw = new StreamWriter(exportFileName);
                         tw.WriteLine(fileHeaderLine);
-                        while (reader.Read())
+                        while (reader.Read() && ProcessCancelled == false)
                         {
-                            // Only name and folder have commas turned into '|', to keep the column
+                            // Commas in the text columns are turned into '|', to keep the column
                             // count. Double quotes inside values are written as they are. On
                             // import RemoveChars strips every quote.
-                            fileOutputLine = quoteChar + reader["object_id"].ToString() + quoteChar + "," + quoteChar + reader["duplicate_of"].ToString() + quoteChar + "," + quoteChar + reader["name"].ToString().Replace(',', '|') + quoteChar + "," + quoteChar + reader["file_size"].ToString() + quoteChar + "," + quoteChar + reader["folder"].ToString().Replace(',', '|') + quoteChar + "," + quoteChar + reader["creation_time"].ToString() + quoteChar + "," + quoteChar + reader["extension"].ToString() + quoteChar + "," + quoteChar + reader["last_access_time"].ToString() + quoteChar + "," + quoteChar + reader["last_write_time"].ToString() + quoteChar + "," + quoteChar + reader["status"].ToString() + quoteChar + "," + quoteChar + reader["md5_file_hash"].ToString() + quoteChar + "," + quoteChar + reader["type"].ToString() + quoteChar + "," + quoteChar + reader["comments"].ToString() + quoteChar;
+                            fileOutputLine = quoteChar + reader["object_id"].ToString() + quoteChar + "," + quoteChar + reader["duplicate_of"].ToString() + quoteChar + "," + quoteChar + reader["name"].ToString().Replace(',', '|') + quoteChar + "," + quoteChar + reader["file_size"].ToString() + quoteChar + "," + quoteChar + reader["folder"].ToString().Replace(',', '|') + quoteChar + "," + quoteChar + reader["creation_time"].ToString().Replace(',', '|') + quoteChar + "," + quoteChar + reader["extension"].ToString().Replace(',', '|') + quoteChar + "," + quoteChar + reader["last_access_time"].ToString().Replace(',', '|') + quoteChar + "," + quoteChar + reader["last_write_time"].ToString().Replace(',', '|') + quoteChar + "," + quoteChar + reader["status"].ToString().Replace(',', '|') + quoteChar + "," + quoteChar + reader["md5_file_hash"].ToString() + quoteChar + "," + quoteChar + reader["type"].ToString() + quoteChar + "," + quoteChar + reader["comments"].ToString().Replace(',', '|') + quoteChar;
                             tw.WriteLine(fileOutputLine);
                             ProcessObjectCount = ProcessObjectCount + 1;
                             DBBackgroundWorker.ReportProgress(0);
@@ -315,6 +321,7 @@ namespace DocumentAnalyzer
                 {
                     MessageBox.Show(ex.Message.ToString(), "EvriTra DocumentAnalyzer");
                     DebugProcessingObject.UpdateDebugLog(ex.Message.ToString());
+                    ProcessErrorMessage = ex.Message.ToString();
                     export = false;
                 }
             }
@@ -335,7 +342,7 @@ namespace DocumentAnalyzer
                 OleDbDataReader reader = command.ExecuteReader();
                 if (reader.HasRows == true)
                 {
-                    while (reader.Read())
+                    while (reader.Read() && ProcessCancelled == false)
                     {
                         string path = reader["path"].ToString();
                         string filename = reader["name"].ToString();
@@ -380,6 +387,7 @@ namespace DocumentAnalyzer
             {
                 MessageBox.Show(ex.Message.ToString(),"EvriTra DocumentAnalyzer");
                 DebugProcessingObject.UpdateDebugLog(ex.Message.ToString());
+                ProcessErrorMessage = ex.Message.ToString();
             }
         }
 
@@ -410,7 +418,7 @@ namespace DocumentAnalyzer
                 {
                     string line = "";
 
-                    while ((line = tr.ReadLine()) != null)
+                    while ((line = tr.ReadLine()) != null && ProcessCancelled == false)
                     {
                         if (line != "")
                         {
@@ -423,23 +431,22 @@ namespace DocumentAnalyzer
                             else
                             {
                                 // Columns are split on every comma and read by position. Export
-                                // writes name and folder with commas turned into '|', and the
-                                // Replace calls below turn them back. A comma in any other field
-                                // shifts every later column.
+                                // writes the text columns with commas turned into '|', and the
+                                // Replace calls below turn them back.
                                 string[] s = line.Split(',');
                                 string objectID = RemoveChars(s[0].ToString());
                                 string duplicateOf = RemoveChars(s[1].ToString());
                                 string fileName = RemoveChars(s[2].ToString().Replace('|', ','));
                                 string fileSize = RemoveChars(s[3].ToString());
                                 string filePathNoRoot = RemoveChars(s[4].ToString().Replace('|', ','));
-                                string fileCreated = RemoveChars(s[5].ToString());
-                                string lastAccess = RemoveChars(s[6].ToString());
-                                string lastWrite = RemoveChars(s[7].ToString());
-                                string filePath = RemoveChars(s[8].ToString());
-                                string status = RemoveChars(s[9].ToString());
+                                string fileCreated = RemoveChars(s[5].ToString().Replace('|', ','));
+                                string lastAccess = RemoveChars(s[6].ToString().Replace('|', ','));
+                                string lastWrite = RemoveChars(s[7].ToString().Replace('|', ','));
+                                string filePath = RemoveChars(s[8].ToString().Replace('|', ','));
+                                string status = RemoveChars(s[9].ToString().Replace('|', ','));
                                 string md5Hash = RemoveChars(s[10].ToString());
                                 string extension = RemoveChars(s[11].ToString());
-                                string objectType = RemoveChars(s[12].ToString());
+                                string objectType = RemoveChars(s[12].ToString().Replace('|', ','));
 
                                 sql = "INSERT INTO object_information (run_id, object_id, type, path, folder, name, creation_time, extension, last_access_time, last_write_time, file_size, status, md5_file_hash, duplicate_of, comments) VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?)";
                                 OleDbCommand command1 = new OleDbCommand(sql, ObjectDBConnection);
@@ -460,13 +467,13 @@ namespace DocumentAnalyzer
                                 command1.Parameters.AddWithValue("@comments", objectType);
                                 command1.ExecuteNonQuery();
                                 fileCount = fileCount + 1;
-                                // Convert.ToInt32 throws on a size that is not a whole number or
-                                // is above Int32.MaxValue. The catch then leaves the rows already
-                                // inserted in place, and no run_information row is written.
-                                totalBytesCount = totalBytesCount + Convert.ToInt32(fileSize);
+                                // Convert.ToInt64 throws on a size that is not a whole number.
+                                // The catch then leaves the rows already inserted in place, and
+                                // no run_information row is written.
+                                totalBytesCount = totalBytesCount + Convert.ToInt64(fileSize);
                                 if (duplicateOf != "0")
                                 {
-                                    totalDuplicateBytesCount = totalDuplicateBytesCount + Convert.ToInt32(fileSize);
+                                    totalDuplicateBytesCount = totalDuplicateBytesCount + Convert.ToInt64(fileSize);
                                     duplicateCount++;
                                 }
                                 ProcessObjectCount = fileCount + 1;
@@ -489,7 +496,7 @@ namespace DocumentAnalyzer
                     string folderCount = GetFolderCount(runID);
                     int totalDuplicateBytes = Convert.ToInt32(totalDuplicateBytesCount);
                     // The run row is written last, so a run appears in the list only if every
-                    // object row went in first.
+                    // object row went in first, or those read before a cancel.
                     string runSQL = "INSERT INTO run_information (run_id, run_name, run_description, run_started, run_completed, run_time, root_path, document_count, folder_count, total_size, no_of_duplicates, size_of_duplicates, run_status) VALUES (?, ?, ?, ?, ?, 'N/A', 'N/A', ?, ?, ?, ?, ?, 'Imported')";
                     OleDbCommand command = new OleDbCommand(runSQL, ObjectDBConnection);
                     command.Parameters.AddWithValue("@run_id", runID);
@@ -510,6 +517,7 @@ namespace DocumentAnalyzer
             {
                 MessageBox.Show(ex.Message.ToString(),"EvriTra DocumentAnalyzer");
                 DebugProcessingObject.UpdateDebugLog(ex.Message.ToString());
+                ProcessErrorMessage = ex.Message.ToString();
             }
             return importOK;
         }
@@ -547,7 +555,7 @@ namespace DocumentAnalyzer
                         TextWriter tw = new StreamWriter(exportFileName);
                         tw.WriteLine(fileHeaderLine);
                         string run1ObjectID, run1Path, run1Name, hash, run2ObjectID, run2Path, run2Name;
-                        while (reader.Read())
+                        while (reader.Read() && ProcessCancelled == false)
                         {
                             run1ObjectID = reader["object_id"].ToString();
                             run1Path = reader["path"].ToString();
@@ -588,6 +596,7 @@ namespace DocumentAnalyzer
                 {
                     MessageBox.Show(ex.Message.ToString(), "EvriTra DocumentAnalyzer");
                     DebugProcessingObject.UpdateDebugLog(ex.Message.ToString());
+                    ProcessErrorMessage = ex.Message.ToString();
                     export = false;
                 }
             }
@@ -699,9 +708,10 @@ namespace DocumentAnalyzer
 
                     // dateFieldName is concatenated into the SQL, so it must be a column name.
                     // Callers pass only fixed column names. The count covers rows whose date is
-                    // strictly after midnight on the first day and strictly before midnight on the
-                    // last day of the month.
-                    spanSql = "SELECT COUNT(*) FROM object_information WHERE (((object_information.run_id)=?) AND ((object_information." + dateFieldName + ") > #" + lastDayofMonth.ToString() + "# And (object_information." + dateFieldName + ") < #" + firstDayOfMonth.ToString() + "#))";
+                    // from midnight on the first day of the month up to, not including, midnight
+                    // on the first day of the next month. Date literals are read month first, so
+                    // they are written in the invariant culture's form whatever the locale.
+                    spanSql = "SELECT COUNT(*) FROM object_information WHERE (((object_information.run_id)=?) AND ((object_information." + dateFieldName + ") >= #" + lastDayofMonth.ToString(CultureInfo.InvariantCulture) + "# And (object_information." + dateFieldName + ") < #" + firstDayOfMonth.AddDays(1).ToString(CultureInfo.InvariantCulture) + "#))";
                     OleDbCommand spanCommand = new OleDbCommand(spanSql, ObjectDBConnection);
                     spanCommand.Parameters.AddWithValue("@run_id", runID);
                     OleDbDataReader spanReader = spanCommand.ExecuteReader();
@@ -888,7 +898,8 @@ namespace DocumentAnalyzer
             {
                 int endPosition = 0;
                 // Keeps at most two digits after the point, with no rounding: "12.3456" becomes
-                // "12.34". A string with no point gets ".00", so "12" becomes "12.00".
+                // "12.34", and "12.3" or "12." stays as it is. A string with no point gets ".00",
+                // so "12" becomes "12.00".
                 endPosition = charPosition + 3;
                 if (endPosition <= inputString.Length)
                 {
@@ -896,7 +907,7 @@ namespace DocumentAnalyzer
                 }
                 else
                 {
-                    outputString = inputString.Substring(0, charPosition + 2);
+                    outputString = inputString;
                 }
             }
             else

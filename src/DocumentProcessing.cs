@@ -107,9 +107,9 @@ namespace DocumentAnalyzer
             try
             {   // Get the number of documents to be processed
                 DebugProcessingObject.UpdateDebugLog("Retrieving the Number of Files");
-                // Counted up front to give the progress total; if this throws, for example on an
-                // unreadable subfolder, the walk is skipped and the run ends as Error.
-                RunObjectCount = Directory.GetFiles(RootPath, "*.*", SearchOption.AllDirectories).Length;
+                // Counted up front to give the progress total; a subfolder that cannot be read is
+                // left out of the count, as it is left out of the walk.
+                RunObjectCount = CountFiles(RootPath);
                 this.GetDirStructure(RootPath, e);
             }
 
@@ -127,6 +127,13 @@ namespace DocumentAnalyzer
         private void ThreadWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             DocCompleteButtonObject.Visible = true;
+
+            // An exception that left ThreadProcess came from opening the database or inserting the
+            // run row, so there is no run of this ID to update.
+            if (e.Error != null)
+            {
+                ProcessErrorMessage = e.Error.Message;
+            }
 
             // An empty message means no exception reached ThreadProcess; cancel is only told apart
             // from success by ProcessCancelled.
@@ -153,7 +160,8 @@ namespace DocumentAnalyzer
 
             // UpdateRun needs the open connection and the inserted rows for GetFolderCount, and
             // the list is refreshed after it so it shows the final stats; closing must come last.
-            this.UpdateRun();               // Perform the run update
+            if (e.Error == null)
+                this.UpdateRun();           // Perform the run update
             this.PopulateObjectRuns();     // Refresh processing run list
             this.CloseDatabase();           // Close the database for this document
             DocBackgroundWorker.Dispose();
@@ -208,6 +216,25 @@ namespace DocumentAnalyzer
         }
 
         #region FileSystemProcessing
+
+        /// <summary>
+        /// Count the files in a folder and its subfolders, leaving out subfolders that cannot be read
+        /// </summary>
+        int CountFiles(string currentPath)
+        {
+            int FileCount = Directory.GetFiles(currentPath).Length;
+            foreach (string SubFolder in Directory.GetDirectories(currentPath))
+            {
+                try
+                {
+                    FileCount += CountFiles(SubFolder);
+                }
+                catch (UnauthorizedAccessException)
+                {
+                }
+            }
+            return FileCount;
+        }
 
         /// <summary>
         /// Get the directory structure
@@ -288,7 +315,7 @@ namespace DocumentAnalyzer
                     {
                         // The limit is in megabytes: 5 gives 5 * 1024 * 1024 = 5,242,880 bytes,
                         // and files at or over it get no hash and duplicate_of 0.
-                        if (ObjectSize < (RunDuplicateSize * 1024 * 1024))
+                        if (ObjectSize < (RunDuplicateSize * 1024L * 1024))
                         {
                             ObjectMD5Hash = GetMD5HashFromFile(ObjectPath);
                             ObjectDuplicateOf = CheckForDuplicates(ObjectMD5Hash, ObjectSize);
@@ -331,7 +358,17 @@ namespace DocumentAnalyzer
                     // Once cancelled, no further folder is walked and each skipped subfolder calls
                     // DeleteObjectRun for this run.
                     if (ProcessCancelled == false)
-                        GetDirStructure(currentPath + "\\\\" + StartDir.Name, e); // recursively process this directory                    
+                    {
+                        try
+                        {
+                            GetDirStructure(currentPath + "\\\\" + StartDir.Name, e); // recursively process this directory
+                        }
+                        catch (UnauthorizedAccessException Err)
+                        {
+                            // A subfolder that cannot be read is left out, and the walk goes on.
+                            DebugProcessingObject.UpdateDebugLog(Err.Message.ToString());
+                        }
+                    }
                     else
                         ObjectDatabase.DeleteObjectRun(RunID);
                 }
@@ -351,12 +388,17 @@ namespace DocumentAnalyzer
             {
                 // setup the checksum object
                 fileName = fileName.Replace("|", "'");    // handle the single ' char in the file name
-                FileStream Fs = new System.IO.FileStream(fileName, System.IO.FileMode.Open);
-                MD5 Md5 = new MD5CryptoServiceProvider();
+                // Read only, and shared, so that read-only files and files held open elsewhere
+                // are hashed too; the stream is closed even when reading fails.
+                byte[] Bytes;
+                using (FileStream Fs = new System.IO.FileStream(fileName, System.IO.FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                {
+                    MD5 Md5 = new MD5CryptoServiceProvider();
 
-                // obtain the MD5 Hash Value for the file
-                byte[] Bytes = Md5.ComputeHash(Fs);
-                Fs.Close();
+                    // obtain the MD5 Hash Value for the file
+                    Bytes = Md5.ComputeHash(Fs);
+                    Fs.Close();
+                }
 
                 // convert the Hash Value to string format
                 for (int i = 0; i < Bytes.Length; ++i)
@@ -432,15 +474,14 @@ namespace DocumentAnalyzer
             TimeSpan runTime = RunCompleted.Subtract(RunStarted);
             RunFolderCount = ObjectDatabase.GetFolderCount(RunID);
 
-            // Minutes is the minutes part of the span (0 to 59), and a run under a minute is
-            // stored as "< 1".
-            if (runTime.Minutes == 0)
+            // The whole minutes of the span, and a run under a minute is stored as "< 1".
+            if ((int)runTime.TotalMinutes == 0)
             {
                 RunTime = "< 1";
             }
             else
             {
-                RunTime = runTime.Minutes.ToString();
+                RunTime = ((int)runTime.TotalMinutes).ToString();
             }
 
             string UpdateSQLStr = "UPDATE run_information SET run_completed = ?, folder_count = ?, document_count = ?, total_size = ?, " +

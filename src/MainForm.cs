@@ -88,7 +88,7 @@ namespace DocumentAnalyzer
             statusPanel.Controls.Add(StatusTitleLabel);
             statusPanel.Controls.Add(StatusProgressBar);
             statusPanel.Controls.Add(StatusLabel);
-            CompleteButton.Text = "Complete";
+            CompleteButton.Text = "Process Complete";
             CompleteButton.AutoSize = true;
             CompleteButton.Visible = false;
             CompleteButton.Click += new EventHandler(CompleteButton_Click);
@@ -205,6 +205,7 @@ namespace DocumentAnalyzer
             RunProcessing.DocRunCommandButtonObject = StartButton;
             StatusTitleLabel.Text = "Analysing";
             StatusLabel.Text = "Analysis:";
+            CompleteButton.Text = "Process Complete";
             RunProcessing.SetWorkerParameters();
             StartButton.Text = "Cancel";
             RunProcessing.DocBackgroundWorker.RunWorkerAsync();

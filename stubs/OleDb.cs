@@ -43,12 +43,12 @@ namespace System.Data.OleDb
         public OleDbParameterCollection Parameters;
 
         /// <summary>
-        /// Access date literals, #date# in the current culture's form, become SQLite string
-        /// literals in the stored form, so that they compare with the stored dates.
+        /// Access date literals, #date# with the month first whatever the locale, become SQLite
+        /// string literals in the stored form, so that they compare with the stored dates.
         /// </summary>
         public OleDbCommand(string sql, OleDbConnection connection)
         {
-            sql = Regex.Replace(sql, "#([^#]*)#", m => "'" + DateTime.Parse(m.Groups[1].Value, CultureInfo.CurrentCulture).ToString(SqliteDateFormat, CultureInfo.InvariantCulture) + "'");
+            sql = Regex.Replace(sql, "#([^#]*)#", m => "'" + DateTime.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture).ToString(SqliteDateFormat, CultureInfo.InvariantCulture) + "'");
             SqliteCommand = new SqliteCommand(sql, connection.SqliteConnection);
             Parameters = new OleDbParameterCollection(SqliteCommand.Parameters);
         }

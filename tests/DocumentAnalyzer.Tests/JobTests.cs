@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -76,7 +77,7 @@ namespace DocumentAnalyzer.Tests
             return analysis;
         }
 
-        private DatabaseManager RunMode(string processMode, string runID, string runID2 = "", string path = "", int months = 0)
+        private DatabaseManager RunMode(string processMode, string runID, string runID2 = "", string path = "", int months = 0, Action<DatabaseManager> started = null)
         {
             DatabaseManager manager = new DatabaseManager();
             manager.ProcessMode = processMode;
@@ -100,7 +101,7 @@ namespace DocumentAnalyzer.Tests
             manager.RunImportPath = path;
             manager.ExportLocation = path;
             manager.TimeSpanMonths = months;
-            RunToEnd(manager.DBBackgroundWorker, () => { });
+            RunToEnd(manager.DBBackgroundWorker, () => { if (started != null) started(manager); });
             return manager;
         }
 
@@ -124,7 +125,13 @@ namespace DocumentAnalyzer.Tests
         [Fact]
         public void AnalysisCountsFilesFoldersAndDuplicates()
         {
-            DocumentProcessing analysis = Analyse("1", MakeFolder("a.txt", "same", "sub/b.txt", "same"));
+            string root = MakeFolder("a.txt", "same", "sub/b.txt", "same");
+            DocumentProcessing analysis;
+            // A file that another program holds open for writing is still read and hashed.
+            using (new FileStream(Path.Combine(root, "sub", "b.txt"), FileMode.Open, FileAccess.ReadWrite, FileShare.Read))
+            {
+                analysis = Analyse("1", root);
+            }
             Assert.Equal("Complete", analysis.ProcessStatus);
             Assert.Equal("2 2 1", Value("SELECT document_count || ' ' || folder_count || ' ' || no_of_duplicates FROM run_information WHERE run_id = 1"));
             string firstID = Value("SELECT object_id FROM object_information WHERE name = 'a.txt'");
@@ -150,6 +157,9 @@ namespace DocumentAnalyzer.Tests
             Analyse("7", MakeFolder("a.txt", "a"));
             Assert.True(Database.CheckIfRunExists("7"));
             Assert.False(Database.CheckIfRunExists("8"));
+            // A run whose row cannot be inserted ends as Error and leaves the existing run as it was.
+            Assert.Equal("Error", Analyse("7", MakeFolder("b.txt", "b", "c.txt", "c")).ProcessStatus);
+            Assert.Equal("1", Value("SELECT document_count FROM run_information WHERE run_id = 7"));
         }
 
         [Fact]
@@ -167,15 +177,26 @@ namespace DocumentAnalyzer.Tests
         public void ImportOfAnExportedRunKeepsEveryColumn()
         {
             string mega = new string('x', 1024 * 1024);
-            Analyse("1", MakeFolder("a.bin", mega, "s/b.bin", mega, "s/c.txt", mega.Replace('x', 'y')));
+            Analyse("1", MakeFolder("a.bin", mega, "s/b.bin", mega, "s/c.t,xt", mega.Replace('x', 'y')));
+            Value("UPDATE object_information SET file_size = 3221225472 WHERE name = 'c.t,xt'");
             string csv = Path.Combine(UserFolder, "run.csv");
             RunMode("EXPORTRUN", "1", "", csv);
             RunMode("IMPORT", "2", "", csv);
-            Assert.Equal("3 3.0 1 1.0 Imported", Value("SELECT document_count || ' ' || total_size || ' ' || no_of_duplicates || ' ' || size_of_duplicates || ' ' || run_status FROM run_information WHERE run_id = 2"));
+            Assert.Equal("3 3074.0 1 1.0 Imported", Value("SELECT document_count || ' ' || total_size || ' ' || no_of_duplicates || ' ' || size_of_duplicates || ' ' || run_status FROM run_information WHERE run_id = 2"));
             Assert.Equal("3", Value("SELECT COUNT(*) FROM object_information a, object_information b WHERE a.run_id = 1 AND b.run_id = 2 AND a.object_id = b.object_id " +
                 "AND a.duplicate_of = b.duplicate_of AND a.name = b.name AND a.folder = b.folder AND a.file_size = b.file_size AND a.extension = b.extension " +
                 "AND a.creation_time = b.creation_time AND a.last_access_time = b.last_access_time AND a.last_write_time = b.last_write_time " +
                 "AND a.status = b.status AND a.md5_file_hash = b.md5_file_hash AND a.type = b.type AND a.comments = b.comments"));
+        }
+
+        [Fact]
+        public void ImportStopsOnCancelAndFailsOnAMissingFile()
+        {
+            string csv = Path.Combine(UserFolder, "many.csv");
+            File.WriteAllLines(csv, new[] { "header" }.Concat(Enumerable.Range(1, 500).Select(i => "\"" + i + "\",\"0\",\"f.txt\",\"1\",\"/x\",\"\",\".txt\",\"\",\"\",\"ACCESSIBLE\",\"h\",\"FILE\",\"\"")));
+            Assert.Equal("Cancelled", RunMode("IMPORT", "1", "", csv, 0, started => started.ThreadCancel()).ProcessStatus);
+            Assert.True(Convert.ToInt32(Value("SELECT COUNT(*) FROM object_information")) < 500);
+            Assert.Equal("Error", RunMode("IMPORT", "2", "", Path.Combine(UserFolder, "missing.csv")).ProcessStatus);
         }
 
         [Fact]
@@ -211,14 +232,19 @@ namespace DocumentAnalyzer.Tests
         [Fact]
         public void TimeSpanCountsDatesPerMonth()
         {
-            Func<int, string> month = back => { DateTime day = DateTime.Now.AddMonths(-back); return new DateTime(day.Year, day.Month, 15, 12, 0, 0).ToString(); };
+            // Under a locale that writes the day first; the months' first and last days count.
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            CultureInfo.DefaultThreadCurrentCulture = Thread.CurrentThread.CurrentCulture = new CultureInfo("en-GB");
+            Func<int, int, int, string> date = (back, day, hour) => { DateTime month = DateTime.Now.AddMonths(-back); return new DateTime(month.Year, month.Month, day == 0 ? DateTime.DaysInMonth(month.Year, month.Month) : day, hour, 0, 0).ToString(); };
             string csv = Path.Combine(UserFolder, "dates.csv");
             File.WriteAllLines(csv, new[] {
                 "header",
-                "\"1\",\"0\",\"a.txt\",\"1\",\"/x\",\"" + month(0) + "\",\".txt\",\"" + month(1) + "\",\"" + month(2) + "\",\"ACCESSIBLE\",\"h1\",\"FILE\",\"\"",
-                "\"2\",\"0\",\"b.txt\",\"1\",\"/x\",\"" + month(0) + "\",\".txt\",\"" + month(0) + "\",\"" + month(2) + "\",\"ACCESSIBLE\",\"h2\",\"FILE\",\"\"" });
+                "\"1\",\"0\",\"a.txt\",\"1\",\"/x\",\"" + date(0, 15, 12) + "\",\".txt\",\"" + date(1, 15, 12) + "\",\"" + date(2, 0, 12) + "\",\"ACCESSIBLE\",\"h1\",\"FILE\",\"\"",
+                "\"2\",\"0\",\"b.txt\",\"1\",\"/x\",\"" + date(0, 15, 12) + "\",\".txt\",\"" + date(0, 15, 12) + "\",\"" + date(2, 1, 0) + "\",\"ACCESSIBLE\",\"h2\",\"FILE\",\"\"" });
             RunMode("IMPORT", "1", "", csv);
             var series = RunMode("TIMESPAN", "1", "", "", 3).DBTimeSpanChart.Series;
+            CultureInfo.DefaultThreadCurrentCulture = null;
+            Thread.CurrentThread.CurrentCulture = culture;
             Assert.Equal(new[] { "0", "1", "2" }, series["File Creation"].Points.XValues);
             Assert.Equal(new double[] { 2, 0, 0 }, series["File Creation"].Points.YValues);
             Assert.Equal(new double[] { 1, 1, 0 }, series["File Access"].Points.YValues);
@@ -257,6 +283,7 @@ namespace DocumentAnalyzer.Tests
             Assert.Equal("12.34", Database.FormatString("12.3456"));
             Assert.Equal("12.34", Database.FormatString("12.34"));
             Assert.Equal("12.3", Database.FormatString("12.3"));
+            Assert.Equal("12.", Database.FormatString("12."));
         }
 
         [Fact]
