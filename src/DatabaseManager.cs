@@ -44,7 +44,7 @@ namespace DocumentAnalyzer
         /// </summary>
         public int RunObjectCount = new Int32();
         public BackgroundWorker DBBackgroundWorker = new BackgroundWorker();
-        public string StatusButtonText = "";
+        public string StatusLabelText = "";
         public string RunImportPath = "";
         public string RunID = "";
         public string RunID2 = "";
@@ -69,7 +69,7 @@ namespace DocumentAnalyzer
             DBBackgroundWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(ThreadWorkerCompleted);
             if (ProcessMode != "TIMESPAN")
             {
-                StatusButtonText = DBStatusLabelObject.Text;
+                StatusLabelText = DBStatusLabelObject.Text;
             }
         }
 
@@ -192,7 +192,7 @@ namespace DocumentAnalyzer
                     // ahead of the items done. The label subtracts 1 to show the true count. The
                     // percentage uses the raw value: with 50 rows, the last report gives 51 * 100
                     // / 50 = 102, which is clamped to 100.
-                    DBStatusLabelObject.Text = StatusButtonText + " " + (ProcessObjectCount - 1) + " out of " + RunObjectCount + " Files Processed";
+                    DBStatusLabelObject.Text = StatusLabelText + " " + (ProcessObjectCount - 1) + " out of " + RunObjectCount + " Files Processed";
                     if (RunObjectCount > 0)
                     {
                         // Integer division truncates, so 37 of 50 gives 74. The try guards the
@@ -394,7 +394,7 @@ namespace DocumentAnalyzer
         public Boolean ImportRun(string importRunFileName, string runID, string runName)
         {
             string sql = "";
-            Boolean import = true;
+            Boolean firstLine = true;
             Boolean importOK = false;
             int fileCount = 0;
             int duplicateCount = 0;
@@ -422,11 +422,11 @@ namespace DocumentAnalyzer
                     {
                         if (line != "")
                         {
-                            // The import flag is true only until the first non-empty line, so that
+                            // firstLine is true only until the first non-empty line, so that
                             // line is taken as the header and skipped.
-                            if (import == true)
+                            if (firstLine == true)
                             {
-                                import = false;
+                                firstLine = false;
                             }
                             else
                             {
@@ -438,33 +438,33 @@ namespace DocumentAnalyzer
                                 string duplicateOf = RemoveChars(s[1].ToString());
                                 string fileName = RemoveChars(s[2].ToString().Replace('|', ','));
                                 string fileSize = RemoveChars(s[3].ToString());
-                                string filePathNoRoot = RemoveChars(s[4].ToString().Replace('|', ','));
+                                string folder = RemoveChars(s[4].ToString().Replace('|', ','));
                                 string fileCreated = RemoveChars(s[5].ToString().Replace('|', ','));
-                                string lastAccess = RemoveChars(s[6].ToString().Replace('|', ','));
-                                string lastWrite = RemoveChars(s[7].ToString().Replace('|', ','));
-                                string filePath = RemoveChars(s[8].ToString().Replace('|', ','));
+                                string extension = RemoveChars(s[6].ToString().Replace('|', ','));
+                                string lastAccess = RemoveChars(s[7].ToString().Replace('|', ','));
+                                string lastWrite = RemoveChars(s[8].ToString().Replace('|', ','));
                                 string status = RemoveChars(s[9].ToString().Replace('|', ','));
                                 string md5Hash = RemoveChars(s[10].ToString());
-                                string extension = RemoveChars(s[11].ToString());
-                                string objectType = RemoveChars(s[12].ToString().Replace('|', ','));
+                                string objectType = RemoveChars(s[11].ToString());
+                                string comments = RemoveChars(s[12].ToString().Replace('|', ','));
 
                                 sql = "INSERT INTO object_information (run_id, object_id, type, path, folder, name, creation_time, extension, last_access_time, last_write_time, file_size, status, md5_file_hash, duplicate_of, comments) VALUES (?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?, ?)";
                                 OleDbCommand command1 = new OleDbCommand(sql, ObjectDBConnection);
                                 command1.Parameters.AddWithValue("@run_id", runID);
                                 command1.Parameters.AddWithValue("@object_id", objectID);
-                                command1.Parameters.AddWithValue("@type", extension);
-                                command1.Parameters.AddWithValue("@path", filePathNoRoot + "\\" + fileName);
-                                command1.Parameters.AddWithValue("@folder", filePathNoRoot);
+                                command1.Parameters.AddWithValue("@type", objectType);
+                                command1.Parameters.AddWithValue("@path", folder + "\\" + fileName);
+                                command1.Parameters.AddWithValue("@folder", folder);
                                 command1.Parameters.AddWithValue("@name", fileName);
                                 command1.Parameters.AddWithValue("@creation_time", fileCreated);
-                                command1.Parameters.AddWithValue("@extension", lastAccess);
-                                command1.Parameters.AddWithValue("@last_access_time", lastWrite);
-                                command1.Parameters.AddWithValue("@last_write_time", filePath);
+                                command1.Parameters.AddWithValue("@extension", extension);
+                                command1.Parameters.AddWithValue("@last_access_time", lastAccess);
+                                command1.Parameters.AddWithValue("@last_write_time", lastWrite);
                                 command1.Parameters.AddWithValue("@file_size", fileSize);
                                 command1.Parameters.AddWithValue("@status", status);
                                 command1.Parameters.AddWithValue("@md5_file_hash", md5Hash);
                                 command1.Parameters.AddWithValue("@duplicate_of", duplicateOf);
-                                command1.Parameters.AddWithValue("@comments", objectType);
+                                command1.Parameters.AddWithValue("@comments", comments);
                                 command1.ExecuteNonQuery();
                                 fileCount = fileCount + 1;
                                 // Convert.ToInt64 throws on a size that is not a whole number.
@@ -695,7 +695,7 @@ namespace DocumentAnalyzer
             string spanSql = "";
             // Entries stay null if the loop stops on an exception. Convert.ToInt32 on a null
             // string returns 0, so those months chart as zero.
-            string[] intString = new string[timeSpan];
+            string[] monthCounts = new string[timeSpan];
             try
             {
                 for (int i = 0; i <= timeSpan - 1; i++){
@@ -703,22 +703,22 @@ namespace DocumentAnalyzer
                     // timeSpan entries cover the current month plus timeSpan - 1 earlier ones.
                     int x = -Math.Abs(i);
                     DateTime myDate = DateTime.Now.AddMonths(x);
-                    DateTime lastDayofMonth = FirstDayOfMonthFromDateTime(myDate);
-                    DateTime firstDayOfMonth = LastDayOfMonthFromDateTime(myDate);
+                    DateTime firstDayOfMonth = FirstDayOfMonthFromDateTime(myDate);
+                    DateTime lastDayOfMonth = LastDayOfMonthFromDateTime(myDate);
 
                     // dateFieldName is concatenated into the SQL, so it must be a column name.
                     // Callers pass only fixed column names. The count covers rows whose date is
                     // from midnight on the first day of the month up to, not including, midnight
                     // on the first day of the next month. Date literals are read month first, so
                     // they are written in the invariant culture's form whatever the locale.
-                    spanSql = "SELECT COUNT(*) FROM object_information WHERE (((object_information.run_id)=?) AND ((object_information." + dateFieldName + ") >= #" + lastDayofMonth.ToString(CultureInfo.InvariantCulture) + "# And (object_information." + dateFieldName + ") < #" + firstDayOfMonth.AddDays(1).ToString(CultureInfo.InvariantCulture) + "#))";
+                    spanSql = "SELECT COUNT(*) FROM object_information WHERE (((object_information.run_id)=?) AND ((object_information." + dateFieldName + ") >= #" + firstDayOfMonth.ToString(CultureInfo.InvariantCulture) + "# And (object_information." + dateFieldName + ") < #" + lastDayOfMonth.AddDays(1).ToString(CultureInfo.InvariantCulture) + "#))";
                     OleDbCommand spanCommand = new OleDbCommand(spanSql, ObjectDBConnection);
                     spanCommand.Parameters.AddWithValue("@run_id", runID);
                     OleDbDataReader spanReader = spanCommand.ExecuteReader();
                     if (spanReader.HasRows == true)
                     {
                         spanReader.Read();
-                        intString[i] = spanReader[0].ToString();
+                        monthCounts[i] = spanReader[0].ToString();
                     }
                     spanReader.Close();
                 }
@@ -728,7 +728,7 @@ namespace DocumentAnalyzer
                 MessageBox.Show(ex.Message.ToString(), "EvriTra DocumentAnalyzer");
                 DebugProcessingObject.UpdateDebugLog(ex.Message.ToString());
             }
-            return intString;
+            return monthCounts;
         }
 
         public DateTime FirstDayOfMonthFromDateTime(DateTime dateTime)
@@ -832,7 +832,7 @@ namespace DocumentAnalyzer
 
         public string GetFolderCount(string runID)
         {
-            string fileCount = "";
+            string folderCount = "";
             string sql = "";
             // Counts distinct folder values for the run by grouping on run_id and folder. It
             // returns "" on error.
@@ -845,7 +845,7 @@ namespace DocumentAnalyzer
                 if (reader.HasRows == true)
                 {
                     reader.Read();
-                    fileCount = reader[0].ToString();
+                    folderCount = reader[0].ToString();
                 }
                 reader.Close();
             }
@@ -854,7 +854,7 @@ namespace DocumentAnalyzer
                 MessageBox.Show(ex.Message.ToString(), "EvriTra DocumentAnalyzer");
                 DebugProcessingObject.UpdateDebugLog(ex.Message.ToString());
             }
-            return fileCount;
+            return folderCount;
         }
 
 

@@ -17,7 +17,7 @@ namespace DocumentAnalyzer
     class DocumentProcessing
     {
         // Document Processing Variables
-        public string StatusButtonText = "";
+        public string StatusLabelText = "";
 
         public string RootPath = "";
         public string RunID = "";
@@ -89,7 +89,7 @@ namespace DocumentAnalyzer
 
             // Captures the label's starting text; ThreadProgressChanged uses it as the prefix of
             // every progress message.
-            StatusButtonText = DocStatusLabelObject.Text;
+            StatusLabelText = DocStatusLabelObject.Text;
         }
 
         /// <summary>
@@ -191,7 +191,7 @@ namespace DocumentAnalyzer
             }
 
             // ProcessObjectCount is one ahead of the files done because it starts at 1.
-            DocStatusLabelObject.Text = StatusButtonText + " " + (ProcessObjectCount - 1) + " out of " + RunObjectCount + " Files Processed";
+            DocStatusLabelObject.Text = StatusLabelText + " " + (ProcessObjectCount - 1) + " out of " + RunObjectCount + " Files Processed";
 
             if (RunObjectCount > 0)
             {
@@ -298,7 +298,7 @@ namespace DocumentAnalyzer
                     ObjectLastWriteTime = DocFileName.LastWriteTime;
                     ObjectSize = DocFileName.Length;
                     // Summed in bytes here; UpdateRun converts it to megabytes.
-                    RunTotalSize += ObjectSize;             // track the total GB size
+                    RunTotalSize += ObjectSize;             // track the total size
 
                     // Added the md5 file hash + summarize duplicates
                     ObjectStatus = "ACCESSIBLE";
