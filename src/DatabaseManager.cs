@@ -17,7 +17,7 @@ namespace DocumentAnalyzer
     /// </summary>
     class DatabaseManager
     {
-        public bool DatabaseState = new bool();
+        public bool DatabaseState = false;
         public OleDbConnection ObjectDBConnection;
         public string DatabaseError = "";
         public string DatabaseLocation = "";
@@ -31,18 +31,18 @@ namespace DocumentAnalyzer
         public Button DBReportButtonObject;
         public Button DBAddButtonObject;
         public Chart DBTimeSpanChart;
-        public int TimeSpanMonths = new int();
+        public int TimeSpanMonths = 0;
         public double[] DBCreateYValues;
         public double[] DBAccessYValues;
         public double[] DBWriteYValues;
         public string[] DBxValues;
-        public bool ProcessCancelled = new bool();
-        public int ProcessObjectCount = new Int32();
+        public bool ProcessCancelled = false;
+        public int ProcessObjectCount = 0;
         /// <summary>
         /// RunObjectCount is the total used for percentages. ProcessObjectCount is an item counter,
         /// except in TIMESPAN mode, where it is a percentage.
         /// </summary>
-        public int RunObjectCount = new Int32();
+        public int RunObjectCount = 0;
         public BackgroundWorker DBBackgroundWorker = new BackgroundWorker();
         public string StatusLabelText = "";
         public string RunImportPath = "";
@@ -197,7 +197,7 @@ namespace DocumentAnalyzer
                     {
                         // Integer division truncates, so 37 of 50 gives 74. The try guards the
                         // progress bar setter, which throws for values outside its range.
-                        int i = Convert.ToInt32((ProcessObjectCount * 100) / RunObjectCount);
+                        int i = (ProcessObjectCount * 100) / RunObjectCount;
                         try
                         {
                             if (i > 100)
@@ -279,7 +279,7 @@ namespace DocumentAnalyzer
             if (File.Exists(exportFileName))
             {
                 DialogResult dr = MessageBox.Show("The file alreay exists, do you want to overwrite?", "EvriTra Document Analyzer", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
-                if (dr.ToString() == "No")
+                if (dr == DialogResult.No)
                 {
                     export = false;
                 }
@@ -531,7 +531,7 @@ namespace DocumentAnalyzer
             if (File.Exists(exportFileName))
             {
                 DialogResult dr = MessageBox.Show("The file alreay exists, do you want to overwrite?", "EvriTra Document Analyzer", MessageBoxButtons.YesNo, MessageBoxIcon.Question);
-                if (dr.ToString() == "No")
+                if (dr == DialogResult.No)
                 {
                     export = false;
                 }
@@ -701,8 +701,7 @@ namespace DocumentAnalyzer
                 for (int i = 0; i <= timeSpan - 1; i++){
                     // i is the number of months back from now. Index 0 is the current month, and
                     // timeSpan entries cover the current month plus timeSpan - 1 earlier ones.
-                    int x = -Math.Abs(i);
-                    DateTime myDate = DateTime.Now.AddMonths(x);
+                    DateTime myDate = DateTime.Now.AddMonths(-i);
                     DateTime firstDayOfMonth = FirstDayOfMonthFromDateTime(myDate);
                     DateTime lastDayOfMonth = LastDayOfMonthFromDateTime(myDate);
 

@@ -197,14 +197,14 @@ namespace DocumentAnalyzer
             {
                 // Integer percent from the one-ahead counter: with 10 files, after the first file
                 // it is 2*100/10 = 20, and after the last it is 110, clamped to 100 below.
-                int pct = Convert.ToInt32(((ProcessObjectCount * 100) / RunObjectCount));
+                int pct = (ProcessObjectCount * 100) / RunObjectCount;
 
                 try
                 {
                     if (pct > 100)
                         pct = 100;
 
-                    DocProgressBarObject.Value = (int)pct;
+                    DocProgressBarObject.Value = pct;
                 }
 
                 catch (Exception Err)
@@ -536,12 +536,7 @@ namespace DocumentAnalyzer
              }
             catch (Exception Err)   // Error Trapping
             {     // Error Trapping
-                int ObjectSizeLength = 0;
                 int ErrLength = 0;
-
-                ObjectSizeLength = objectSize.ToString().Length;
-                if(ObjectSizeLength > 10)
-                    ObjectSizeLength = 0;
 
                 ErrLength = Err.Message.ToString().Length;
                 // Keeps the stored comment within 255 characters; the Substring below drops one
@@ -551,15 +546,12 @@ namespace DocumentAnalyzer
 
                 objectComments =  " - " + Err.Message.ToString().Substring(0, ErrLength-1);                
                 objectName = "";
-                string InsertSQLStr2 = "";
 
                 try
                 {
                     // Retries the same insert with the name blanked and the error message as the
                     // comment.
-                    InsertSQLStr2 = InsertSQLStr;
-
-                     OleDbCommand SQLCmd = new OleDbCommand(InsertSQLStr2, ObjectDBConnection);
+                     OleDbCommand SQLCmd = new OleDbCommand(InsertSQLStr, ObjectDBConnection);
                      SQLCmd.Parameters.AddWithValue("@run_id", RunID);
                      SQLCmd.Parameters.AddWithValue("@object_id", ProcessObjectCount);
                      SQLCmd.Parameters.AddWithValue("@type", objectType);
